@@ -12,7 +12,7 @@ var bodies = Game.BuildContent();
 Game.LoadPlugins();
 RoR2Application.onLoad?.Invoke();
 foreach (var body in bodies)
-    foreach (var skin in body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins)
+    foreach (var skin in Game.Skins(body))
     {
         Console.WriteLine($"{skin.name}:");
         foreach (var (renderer, mesh) in skin.runtimeSkin.meshes)
@@ -30,6 +30,9 @@ public static class Game
         BodyCatalog.SetBodyPrefabs(bodies);
         return bodies;
     }
+
+    public static SkinDef[] Skins(GameObject body) =>
+        body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
 
     // As the mod loader does: each class with [BepInPlugin] is added to a new GameObject, so its Awake runs.
     public static void LoadPlugins()

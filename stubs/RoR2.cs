@@ -73,14 +73,15 @@ namespace RoR2
         public void Bake()
         {
             if (_runtimeSkin != null) return;
-            var p = skinDefParams ? skinDefParams : Addressables.LoadAssetAsync(skinDefParamsAddress).WaitForCompletion();
+            var p = Held(skinDefParams, skinDefParamsAddress);
             var skin = new RuntimeSkin();
-            foreach (var r in p.meshReplacements)
-                skin.meshes[r.renderer] = r.mesh ? r.mesh : Addressables.LoadAssetAsync(r.meshAddress).WaitForCompletion();
+            foreach (var r in p.meshReplacements) skin.meshes[r.renderer] = Held(r.mesh, r.meshAddress);
             foreach (var info in p.rendererInfos)
-                skin.materials[info.renderer] = info.defaultMaterial ? info.defaultMaterial
-                    : Addressables.LoadAssetAsync(info.defaultMaterialAddress).WaitForCompletion();
+                skin.materials[info.renderer] = Held(info.defaultMaterial, info.defaultMaterialAddress);
             _runtimeSkin = skin;
         }
+
+        static T Held<T>(T asset, AssetReferenceT<T> address) where T : UnityEngine.Object =>
+            asset ? asset : Addressables.LoadAssetAsync(address).WaitForCompletion();
     }
 }

@@ -20,9 +20,6 @@ public class PluginTests : IDisposable
 
     public void Dispose() => Console.SetOut(console);
 
-    static SkinDef[] Skins(GameObject body) =>
-        body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
-
     string Load()
     {
         Game.LoadPlugins();
@@ -39,9 +36,9 @@ public class PluginTests : IDisposable
     [Fact]
     public void EverySkinIsBakedAgainAsADuck()
     {
-        var vanilla = bodies.SelectMany(Skins).Select(s => s.runtimeSkin).ToArray();
+        var vanilla = bodies.SelectMany(Game.Skins).Select(s => s.runtimeSkin).ToArray();
         Load();
-        var skins = bodies.SelectMany(Skins).ToArray();
+        var skins = bodies.SelectMany(Game.Skins).ToArray();
         var emission = skins[0].runtimeSkin.materials.Values.First().GetTexture("_EmTex");
         for (int i = 0; i < skins.Length; i++)
         {
@@ -71,7 +68,7 @@ public class PluginTests : IDisposable
     [Fact]
     public void ASkinHeldOnlyAtAddressesIsLoadedAndTurned()
     {
-        var skin = Skins(bodies[2])[1];
+        var skin = Game.Skins(bodies[2])[1];
         var registered = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync(skin.skinDefParamsAddress).WaitForCompletion();
         Assert.Null(skin.skinDefParams);
         Load();
@@ -91,7 +88,7 @@ public class PluginTests : IDisposable
     [Fact]
     public void ASkinWithNoParamsIsWarnedOfAndNotCounted()
     {
-        Skins(bodies[0])[0].skinDefParams = null;
+        Game.Skins(bodies[0])[0].skinDefParams = null;
         var output = Load();
         Assert.Contains("[Warning:RubberDucksOverGups] skinGupBodyDefault has no params", output);
         Assert.Contains("GupBody: 1 skin(s)", output);
@@ -100,7 +97,7 @@ public class PluginTests : IDisposable
     [Fact]
     public void BindPosesThatDontMatchTheBonesFailThatBody()
     {
-        Skins(bodies[1])[0].skinDefParams.meshReplacements[0].mesh.bindposes = new Matrix4x4[1];
+        Game.Skins(bodies[1])[0].skinDefParams.meshReplacements[0].mesh.bindposes = new Matrix4x4[1];
         var output = Load();
         Assert.Contains("Couldn't turn GeepBody into a rubber duck: System.IO.InvalidDataException: " +
                         "duck_geep.hkm: gup bind poses (1) don't match mdlGup's 3 bones", output);
@@ -118,7 +115,7 @@ public class PluginTests : IDisposable
     [Fact]
     public void ReadSkinnedMeshRefusesAWrongTagAndAMissingResource()
     {
-        var gup = Skins(bodies[0])[0].skinDefParams.meshReplacements[0];
+        var gup = Game.Skins(bodies[0])[0].skinDefParams.meshReplacements[0];
         var (smr, poses) = ((SkinnedMeshRenderer)gup.renderer, gup.mesh.bindposes);
         Assert.Throws<InvalidDataException>(() => Assets.ReadSkinnedMesh("duck_gup.png", smr, poses));
         Assert.Throws<FileNotFoundException>(() => Assets.ReadSkinnedMesh("duck_none.hkm", smr, poses));
