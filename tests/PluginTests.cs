@@ -40,6 +40,7 @@ public class PluginTests : IDisposable
         Load();
         var skins = bodies.SelectMany(Game.Skins).ToArray();
         var emission = skins[0].runtimeSkin.materials.Values.First().GetTexture("_EmTex");
+        Assert.Equal("duck_emission", emission.name);
         for (int i = 0; i < skins.Length; i++)
         {
             var tag = new[] { "gup", "geep", "gip" }[i / 2];
@@ -55,7 +56,6 @@ public class PluginTests : IDisposable
             Assert.Equal(($"matRubberDuck_{tag}", $"duck_{tag}", null, 0f),
                 (duck.name, duck.GetTexture("_MainTex").name, duck.GetTexture("_NormalTex"), duck.GetFloat("_NormalStrength")));
             Assert.Same(emission, duck.GetTexture("_EmTex"));
-            Assert.Equal("duck_emission", emission.name);
             Assert.Equal("texGupNormal", old.GetTexture("_NormalTex").name);
             Assert.Same(old, baked.materials[part]);
 
