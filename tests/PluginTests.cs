@@ -30,7 +30,9 @@ public class PluginTests : IDisposable
     [Fact]
     public void StartHooksTheLoadEventThatLogsEachBody()
     {
-        Assert.Contains("[Info:RubberDucksOverGups] GupBody: 2 skin(s) are now rubber ducks", Load());
+        var output = Load();
+        Assert.All(new[] { "GupBody", "GeepBody", "GipBody" },
+            body => Assert.Contains($"[Info:RubberDucksOverGups] {body}: 2 skin(s) are now rubber ducks", output));
     }
 
     [Fact]
