@@ -31,8 +31,7 @@ public class PluginTests : IDisposable
     public void StartHooksTheLoadEventThatLogsEachBody()
     {
         var output = Load();
-        Assert.All(new[] { "GupBody", "GeepBody", "GipBody" },
-            body => Assert.Contains($"[Info:RubberDucksOverGups] {body}: 2 skin(s) are now rubber ducks", output));
+        Assert.All(bodies, body => Assert.Contains($"[Info:RubberDucksOverGups] {body.name}: 2 skin(s) are now rubber ducks", output));
     }
 
     [Fact]
