@@ -231,7 +231,7 @@ namespace RubberDucksOverGups
             var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(name) };
             // 16-bit indices reach only 65535, so larger meshes switch to 32-bit indices before
             // the index data is set.
-            if (vc > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            if (vc > ushort.MaxValue) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.vertices = verts;
             mesh.normals = norms;
             mesh.uv = uvs;
